@@ -503,6 +503,11 @@ public partial class RecordPcap : MonoBehaviour
         }
     }
 
+    void device_OnPacketArrival(object sender, PacketCapture e)
+    {
+        packetQueue.Add(e.GetPacket());
+    }
+
     void PacketProcessor()
     {
         foreach (var packet in packetQueue.GetConsumingEnumerable())
