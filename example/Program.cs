@@ -38,7 +38,6 @@ public static class Program
             Time.deltaTime = (float)clock.Elapsed.TotalSeconds;
             clock.Restart();
             scene.SendMessage("Update");
-            hullObject.SendMessage("Update");
         }
     }
 
