@@ -78,7 +78,7 @@ public static class Program
                 UDPClient.Instance.lidarAMsg.LidarIP = args[3];
                 RecordPcap.Instance.StartPcapRecord(args[1], int.Parse(args[2]));
                 RunFrames(() => UDPClient.Instance.recordstate == 1);
-                Console.WriteLine(args[1] + ": " + new FileInfo(args[1]).Length + " bytes");
+                Console.WriteLine(File.Exists(args[1]) ? args[1] + ": " + new FileInfo(args[1]).Length + " bytes" : "nothing recorded");
                 break;
             default:
                 Console.WriteLine("usage: mono LidarApp.exe hull MODE x,y,z ... | checkenv | password PW | record FILE SECONDS LIDAR_IP");

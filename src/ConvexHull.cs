@@ -49,6 +49,8 @@ public class ConvexHull : MonoBehaviour
             gameObject.AddComponent<MeshFilter>();
         if (gameObject.GetComponent<MeshRenderer>() == null)
             gameObject.AddComponent<MeshRenderer>();
+        // Old indices may reach past the new, shorter vertex list, so the mesh is emptied first.
+        gameObject.GetComponent<MeshFilter>().mesh.Clear();
         gameObject.GetComponent<MeshFilter>().mesh.SetVertices(verts);
         gameObject.GetComponent<MeshFilter>().mesh.SetTriangles(tris, 0);
         gameObject.GetComponent<MeshFilter>().mesh.SetNormals(normals);

@@ -33,6 +33,7 @@ public partial class RecordPcap : MonoBehaviour
     public Process p;
     public string interfaceName;
     BlockingCollection<RawCapture> packetQueue = new BlockingCollection<RawCapture>();
+    Task packetProcessor;
 
     //写入*.pcap格式的文件
     [HideInInspector]
@@ -240,8 +241,8 @@ public partial class RecordPcap : MonoBehaviour
         {
             Debug.Log("Right Password");
             modalWindowManager.ModalWindowOut();
-            // The password is stored in PlayerPrefs only after sudo has accepted it.
-            PlayerPrefs.SetString("rootpwd", Global.Instance.UserPW);
+            // The root password is never kept on disk; a copy stored by an earlier run is removed.
+            PlayerPrefs.DeleteKey("rootpwd");
             if (!hasTcpdump)
             {//安装tcpdump
                 var debPath = Path.Combine(Application.streamingAssetsPath,
@@ -304,6 +305,8 @@ public partial class RecordPcap : MonoBehaviour
                 result = streamReader.ReadToEnd();
             }
         }
+        process.WaitForExit();
+        process.Close();
         // Only stdout is read, so a sudo failure message on stderr never contains "Check" and the
         // result is false.
         return result.Contains("Check");
@@ -386,9 +389,10 @@ public partial class RecordPcap : MonoBehaviour
     /// </summary>
     public void StartPcapRecord(string pcapName, int maxTime)
     {
-        // InitDevice can leave selectedDevice null, and StartRecordPcapInWindows then throws on
-        // its first use.
+        // InitDevice leaves selectedDevice null without the driver or a lidar-subnet adapter, and
+        // then nothing is recorded.
         InitDevice();
+        if (selectedDevice == null) return;
         StartRecordPcapInWindows(pcapName);
 
         UDPClient.Instance.recordDataMaxTimes = maxTime;
@@ -473,7 +477,7 @@ public partial class RecordPcap : MonoBehaviour
         selectedDevice.StartCapture();
 
         // Start the PacketProcessor task
-        Task.Factory.StartNew(() => PacketProcessor(),
+        packetProcessor = Task.Factory.StartNew(() => PacketProcessor(),
                               TaskCreationOptions.LongRunning);
     }
 
@@ -494,6 +498,9 @@ public partial class RecordPcap : MonoBehaviour
         {
             selectedDevice.OnPacketArrival -= device_OnPacketArrival;
             selectedDevice.StopCapture();
+            // The processor writes what is still queued, then ends, before the file is closed.
+            packetQueue.CompleteAdding();
+            packetProcessor.Wait();
             selectedDevice.Close();
             captureFileWriter.Close();
             captureFileWriter.StopCapture();

@@ -123,7 +123,12 @@ namespace UnityEngine
         int[] indices = new int[0];
         MeshTopology topology;
 
-        public void SetVertices(List<Vector3> inVertices) { vertices = inVertices.ToArray(); }
+        /// <summary>As the engine does, a vertex list shorter than the indices need is refused.</summary>
+        public void SetVertices(List<Vector3> inVertices)
+        {
+            if (indices.Any(i => i >= inVertices.Count)) { Debug.LogError("Mesh.vertices is too small."); return; }
+            vertices = inVertices.ToArray();
+        }
         public void SetNormals(List<Vector3> inNormals) { normals = inNormals.ToArray(); }
         public void SetTriangles(List<int> triangles, int submesh) { SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh); }
         public void SetIndices(int[] newIndices, MeshTopology newTopology, int submesh)
@@ -132,6 +137,7 @@ namespace UnityEngine
             topology = newTopology;
         }
         public int[] GetIndices(int submesh) { return indices; }
+        public void Clear() { vertices = new Vector3[0]; normals = new Vector3[0]; indices = new int[0]; }
         public MeshTopology GetTopology(int submesh) { return topology; }
     }
 
@@ -154,6 +160,7 @@ namespace UnityEngine
         static readonly Dictionary<string, string> values = new Dictionary<string, string>();
 
         public static void SetString(string key, string value) { values[key] = value; }
+        public static void DeleteKey(string key) { values.Remove(key); }
         public static string GetString(string key) { string value; return values.TryGetValue(key, out value) ? value : ""; }
     }
 

@@ -54,4 +54,16 @@ public class ConvexHullTests
             Assert.Equal(new[] { a, b, b, c, c, a }, lines.Skip(l).Take(6));
         }
     }
+
+    [Fact]
+    public void ModelingASmallerCloudAfterwardsReplacesTheMesh()
+    {
+        Model(2, out var hull);
+        hull.PointCloudModeling(new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1) });
+        var mesh = Program.hullObject.GetComponent<MeshFilter>().mesh;
+
+        Assert.Equal(12, mesh.vertices.Length);
+        Assert.Equal(hull.verts, mesh.vertices);
+        Assert.Equal(hull.tris, mesh.GetIndices(0));
+    }
 }

@@ -77,12 +77,12 @@ public class RecordPcapTests : IDisposable
     }
 
     [Fact]
-    public void RightPasswordWithAQuoteReachesSudoAndIsStored()
+    public void RightPasswordWithAQuoteReachesSudoAndIsNotStored()
     {
         var modal = EnterPassword("it's right");
 
         Assert.False(modal.isOn);
-        Assert.Equal("it's right", PlayerPrefs.GetString("rootpwd"));
+        Assert.Equal("", PlayerPrefs.GetString("rootpwd"));
     }
 
     [Fact]
@@ -126,6 +126,17 @@ public class RecordPcapTests : IDisposable
         }
         reader.Close();
         Assert.Equal(sent, received.Intersect(sent));
+    }
+
+    [Fact]
+    public void RecordWithNoAdapterOnTheLidarsSubnetDoesNotStart()
+    {
+        InstallDriverStandIn();
+        UDPClient.Instance.lidarAMsg.LidarIP = "198.51.100.7";
+
+        RecordPcap.Instance.StartPcapRecord(Path.Combine(folder, "record.pcap"), 1);
+
+        Assert.Equal(0, UDPClient.Instance.recordstate);
     }
 
     [Fact]
