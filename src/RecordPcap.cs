@@ -110,7 +110,7 @@ public partial class RecordPcap : MonoBehaviour
                 Debug.Log(string.Format("Num Entries: {0}", tipTable.dwNumEntries));
 
                 myRoutMsgsList.Clear();
-                for (int i = 0; i < (long)tipTable.dwNumEntries; i++)
+                for (int i = 0; i < tipTable.dwNumEntries; i++)
                 {
                     // Rows begin right after the 4-byte entry count, so row i sits at base + 4 + i
                     // * sizeof(MIB_IPFORWARDROW); the one-element array in MIB_IPFORWARDTABLE only
