@@ -205,9 +205,9 @@ public partial class RecordPcap : MonoBehaviour
         selectedDevice = null;
         for (int i = 0; i < devices.Count; i++)
         {
-            foreach (var a1 in devices[i].Addresses)
+            foreach (var address in devices[i].Addresses)
             {
-                var tempAddress = a1.Addr.ToString();
+                var tempAddress = address.Addr.ToString();
                 // The Contains check skips IPv6 and other non-dotted addresses before their prefix
                 // is compared.
                 if (tempAddress.Contains(".") && tempAddress.Substring(0, tempAddress.LastIndexOf(".")) == lidarAddressPart)
@@ -249,11 +249,11 @@ public partial class RecordPcap : MonoBehaviour
                     "tcpdump/tcpdump_4.9.3-0ubuntu0.18.04.3_amd64.deb");
                 // Both the password and the package path are single-quoted so that spaces or shell
                 // characters in them reach sudo and dpkg unchanged.
-                var pathStr = "echo " + ShellQuote(Global.Instance.UserPW) + " | sudo -S dpkg -i " + ShellQuote(debPath);
+                var installCommand = "echo " + ShellQuote(Global.Instance.UserPW) + " | sudo -S dpkg -i " + ShellQuote(debPath);
 
                 Debug.Log("-----------00000000000-----------------");
 
-                Debug.Log(CreateProcess(null, pathStr).Item2 + "-----------2222--------------");
+                Debug.Log(CreateProcess(null, installCommand).Item2 + "-----------2222--------------");
 
                 Global.Instance.Notifications("注意", "请安装TcpDump，并重新启动MetaView使用", "Attention", "Please Install TcpDump,And Restart MetaView to Use", "주의", "TcpDump를 설치하고 MetaView를 다시 시작하세요", "注意", "TcpDumpをインストールし、MetaViewを再起動してください", true);
 
