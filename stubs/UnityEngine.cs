@@ -159,7 +159,6 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, string> values = new Dictionary<string, string>();
 
-        public static void SetString(string key, string value) { values[key] = value; }
         public static void DeleteKey(string key) { values.Remove(key); }
         public static string GetString(string key) { string value; return values.TryGetValue(key, out value) ? value : ""; }
     }
